@@ -1,9 +1,8 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
-using PCSC;
-using PCSC.Iso7816;
 using SelviTor.Model;
 using Xunit;
 
@@ -11,71 +10,25 @@ using Xunit;
 
 namespace SelviTor.Tests
 {
-    /// <summary>
-    /// A stubs/virtual_tag.py process laid on a reader's tag port for one test, with its own image.
-    /// </summary>
     internal sealed class VirtualTag : IDisposable
     {
-        public const string PcscReader = "ACS ACR122U PICC Interface 00 00";
-        public const int PcscPort = 35963;
-        public static readonly byte[] Uid = { 0x04, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66 };
-
         private readonly Process _process;
 
         public VirtualTag(int port, byte[] image)
         {
-            if (image == null)
-            {
-                File.Delete(Image);
-            }
-            else
-            {
-                File.WriteAllBytes(Image, image);
-            }
-            var script = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(script, "stubs", "virtual_tag.py")))
-            {
-                script = Path.GetDirectoryName(script);
-            }
-            _process = Process.Start("python3", $"{Path.Combine(script, "stubs", "virtual_tag.py")} {port} {Image}");
+            File.WriteAllBytes(Image, image);
+            _process = Process.Start("python3", $"{AppContext.BaseDirectory}../../../../stubs/virtual_tag.py {port} {Image}");
         }
 
         public string Image { get; } = Path.GetTempFileName();
 
-        /// <summary>
-        /// A new NTAG21x image of the given size: UID 04 11 22 33 44 55 66, CC, an empty NDEF
-        /// message, AUTH0 FF and password FF FF FF FF.
-        /// </summary>
+        // UID 04 11 22 33 44 55 66, CC, AUTH0 FF, password FF FF FF FF, PACK 12 34.
         public static byte[] Ntag(int size)
         {
             var image = new byte[size];
-            new byte[] { 0x04, 0x11, 0x22, 0xBF, 0x33, 0x44, 0x55, 0x66, 0x44 }.CopyTo(image, 0);
-            new byte[] { 0xE1, 0x10, 0x12, 0x00, 0x03, 0x00, 0xFE }.CopyTo(image, 12);
-            image[size - 13] = 0xFF;
-            new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0x12, 0x34 }.CopyTo(image, size - 8);
+            new byte[] { 0x04, 0x11, 0x22, 0xBF, 0x33, 0x44, 0x55, 0x66, 0x44, 0, 0, 0, 0xE1, 0x10, 0x12 }.CopyTo(image, 0);
+            new byte[] { 0xFF, 0, 0, 0, 0, 0xFF, 0xFF, 0xFF, 0xFF, 0x12, 0x34 }.CopyTo(image, size - 13);
             return image;
-        }
-
-        /// <summary>
-        /// Connects to the PC/SC reader once this tag answers on it, not a tag taken off before.
-        /// </summary>
-        public static IsoReader Connect(ISCardContext context)
-        {
-            for (var attempt = 0; ; attempt++)
-            {
-                IsoReader reader = null;
-                try
-                {
-                    reader = new IsoReader(context, PcscReader, SCardShareMode.Shared, SCardProtocol.Any);
-                    reader.Transmit(NfcDevice.ReadUidApdu(reader));
-                    return reader;
-                }
-                catch (PCSCException) when (attempt < 100)
-                {
-                    reader?.Dispose();
-                    Thread.Sleep(100);
-                }
-            }
         }
 
         public void Dispose()
@@ -83,6 +36,31 @@ namespace SelviTor.Tests
             _process.Kill();
             _process.WaitForExit();
             File.Delete(Image);
+        }
+    }
+
+    // Monitors the API's first reader.
+    internal sealed class Events
+    {
+        private readonly BlockingCollection<(string Kind, Tag Tag)> _events = new();
+
+        public Events(INfcApi api, bool nanoOnline = false)
+        {
+            api.OnTagRead += (sender, e) => _events.Add(("read", e.Tag));
+            api.OnTagRemoved += (sender, e) => _events.Add(("removed", e.Tag));
+            api.OnErrorWhileTagReading += (sender, e) => _events.Add(("reading error", e.Tag));
+            api.OnErrorWhileTagWriting += (sender, e) => _events.Add(("writing error", e.Tag));
+            Device = api.GetReaders(nanoOnline)[0];
+            Assert.True(api.StartMonitoring(new List<NfcDevice> { Device }));
+        }
+
+        public NfcDevice Device { get; }
+
+        public Tag Next(string kind)
+        {
+            Assert.True(_events.TryTake(out var next, 10000), $"No {kind}");
+            Assert.Equal(kind, next.Kind);
+            return next.Tag;
         }
     }
 }
