@@ -30,7 +30,7 @@ namespace SelviTor.Tests
             var events = new Events(api);
             var read = events.Next("read");
 
-            Assert.Equal(("04112233445566", TagType.NTag213), (read.Uid, read.TagType));
+            Assert.Equal(("04112233445566", TagType.NTag213, false), (read.Uid, read.TagType, read.IsLocked));
             Assert.Equal(image, read.Payload);
             Assert.True(api.WriteTag(events.Device, new NfcTag(TagType.NTag213, new byte[] { 0x68, 0x69 })));
             Assert.Equal(new byte[] { 0x68, 0x69, 0x00, 0x00 }, File.ReadAllBytes(tag.Image)[16..20]);
