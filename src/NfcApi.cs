@@ -81,11 +81,19 @@ namespace SelviTor
 
         private bool StopMonitoring(List<string> readerNames)
         {
+            var stopped = false;
             lock (_monitors)
             {
-                readerNames.ForEach(readerName => _monitors.GetValueOrDefault(readerName)?.Cancel());
-                return readerNames.Count(readerName => _monitors.Remove(readerName)) > 0;
+                foreach (var readerName in readerNames)
+                {
+                    if (_monitors.Remove(readerName, out var stop))
+                    {
+                        stop.Cancel();
+                        stopped = true;
+                    }
+                }
             }
+            return stopped;
         }
 
         public virtual void Dispose()
