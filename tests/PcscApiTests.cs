@@ -24,20 +24,20 @@ namespace SelviTor.Tests
         [InlineData(ReadMode.FULL, 0, 540)]
         [InlineData(ReadMode.DATA, 16, 504)]
         [InlineData(ReadMode.LIMITED, 16, 6)]
-        [InlineData(ReadMode.NONE, 0, -1)]
-        public void ReadsTheTagAsTheReadModeSaysAndRemovesItWhenTakenOff(ReadMode readMode, int start, int length)
+        [InlineData(ReadMode.NONE, 0, -1, 924)]
+        public void ReadsTheTagAsTheReadModeSaysAndRemovesItWhenTakenOff(ReadMode readMode, int start, int length, int size = 540)
         {
-            var image = VirtualTag.Ntag(540);
+            var image = VirtualTag.Ntag(size);
             image[11] = 0x01;
             image[520] = 0x42;
             var tag = new VirtualTag(35963, image);
-            using var api = new PcscApi(new ReaderConfig { ReadMode = readMode, ReadLength = 6, ReadConfig = true, AuthAccess = true, AuthPw = image[532..536] });
+            using var api = new PcscApi(new ReaderConfig { ReadMode = readMode, ReadLength = 6, ReadConfig = true, AuthAccess = true, AuthPw = image[^8..^4] });
             var events = new Events(api);
             var read = events.Next("read");
 
-            Assert.Equal(("04112233445566", UidType.DOUBLE, TagType.NTag215, true), (read.Uid, read.UidType, read.TagType, read.IsLocked));
+            Assert.Equal(("04112233445566", UidType.DOUBLE, size == 540 ? TagType.NTag215 : TagType.NTag216, true), (read.Uid, read.UidType, read.TagType, read.IsLocked));
             Assert.Equal(length < 0 ? null : image.Skip(start).Take(length), read.Payload);
-            Assert.Equal(image[524..540], ((NfcTag)read).ConfigData);
+            Assert.Equal(image[^16..], ((NfcTag)read).ConfigData);
             tag.Dispose();
             Assert.Same(read, events.Next("removed"));
             Assert.True(api.StopMonitoring(new List<NfcDevice> { events.Device }));

@@ -40,7 +40,7 @@ namespace SelviTor.Types
         /// NdefDataSize can be smaller than UserDataSize, as here: 496 against 504.
         /// </summary>
         public static TagType NTag215 { get; } = new("NTAG215", 540, 504, 496, 16, 516, 524, 540);
-        public static TagType NTag216 { get; } = new("NTAG216", 924, 888, 872, 16, 900, 908, 922);
+        public static TagType NTag216 { get; } = new("NTAG216", 924, 888, 872, 16, 900, 908, 924);
         public static TagType NTag413 { get; } = new("NTAG413", 0, 0, 0, 0, 0, 0, 0);
         public static TagType NTag424 { get; } = new("NTAG424", 416, 256, 0, 0, 0, 0, 0);
         public static TagType NTag213TT { get; } = new("NTag213TT", 0, 0, 0, 0, 0, 0, 0);
