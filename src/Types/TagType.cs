@@ -6,12 +6,12 @@ namespace SelviTor.Types
     /// </summary>
     public sealed class TagType
     {
-        private TagType(string chipName, int size, int userDataSize, int ndefMemorySize, int userDataStartIndex, int userDataEndIndex, int configDataStartIndex, int configDataEndIndex)
+        private TagType(string chipName, int size, int userDataSize, int ndefDataSize, int userDataStartIndex, int userDataEndIndex, int configDataStartIndex, int configDataEndIndex)
         {
             ChipName = chipName;
             Size = size;
             UserDataSize = userDataSize;
-            NdefDataSize = ndefMemorySize;
+            NdefDataSize = ndefDataSize;
             UserDataStartIndex = userDataStartIndex;
             UserDataEndIndex = userDataEndIndex;
             ConfigDataStartIndex = configDataStartIndex;
