@@ -92,7 +92,7 @@ namespace SelviTor.Model
         /// </summary>
         public int MaxReadSize()
         {
-            if (ReaderType.Shortname.Equals("pr533"))
+            if (ReaderType.Shortname.Equals(ReaderType.Pr533.Shortname))
             {
                 return 16;
             }
