@@ -44,13 +44,13 @@ namespace SelviTor.Tests
     {
         private readonly BlockingCollection<(string Kind, Tag Tag)> _events = new();
 
-        public Events(INfcApi api, bool nanoOnline = false)
+        public Events(INfcApi api)
         {
             api.OnTagRead += (sender, e) => _events.Add(("read", e.Tag));
             api.OnTagRemoved += (sender, e) => _events.Add(("removed", e.Tag));
             api.OnErrorWhileTagReading += (sender, e) => _events.Add(("reading error", e.Tag));
             api.OnErrorWhileTagWriting += (sender, e) => _events.Add(("writing error", e.Tag));
-            Device = api.GetReaders(nanoOnline)[0];
+            Device = api.GetReaders()[0];
             Assert.True(api.StartMonitoring(new List<NfcDevice> { Device }));
         }
 
